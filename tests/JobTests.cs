@@ -71,12 +71,15 @@ namespace FarGround.Tests
         [Fact]
         public void TheFarGroundIsDrawnOnTheFlightCamera()
         {
-            using (var flight = new Flown())
+            using (var flight = new Flown(null, null, "sunlit=1.5", "haze=2"))
             {
                 var draw = flight.Buffer(CameraEvent.BeforeForwardOpaque).draws.Single();
                 Assert.Equal(("Far Ground: rings", "Far Ground: rings"), (draw.mesh.name, draw.material.name));
                 Assert.Equal("Far Ground: rings, how far off", flight.Buffer(CameraEvent.AfterDepthTexture).draws.Single().material.name);
                 Assert.Equal("drawing to the horizon", flight.Status);
+                Assert.Equal(1.2f, draw.material.GetVector("_FGLook").y); // the ground's contrast
+                Assert.Equal(1.5f, draw.material.GetVector("_FGSunLight").x); // the sun's white light x sunlit
+                Assert.Equal(0.00016f, draw.material.GetVector("_FGFog").x, 8); // the haze x haze
 
                 // From just inside the cut to the horizon past the highest ground, each ring a step farther.
                 var round = draw.material.GetVector("_FGRound");
@@ -202,18 +205,20 @@ namespace FarGround.Tests
         [Fact]
         public void LeavingGivesTheGameItsGroundBack()
         {
-            var flight = new Flown();
-            var fade = flight.Fade;
-            FlightGlobals.currentMainBody = FlightGlobals.Bodies.Single(b => b.bodyName == "Mun");
-            Flight.Run(0.6f);
-            Assert.Equal("not on Kerbin: only Kerbin's ground, as yet", flight.Status);
-            Assert.Equal((200d, 30000f), (flight.Pqs.visRadSeaLevelValue, flight.Fade.fadeStart));
-            FlightGlobals.currentMainBody = flight.Kerbin;
-            Flight.Run(0.6f);
-            Assert.Equal((40000f, "drawing to the horizon"), (flight.Fade.fadeStart, flight.Status));
-            flight.Dispose();
-            Assert.Equal((200d, 1.8d, 30000f), (flight.Pqs.visRadSeaLevelValue, flight.Pqs.visRadAltitudeValue, fade.fadeStart));
-            Assert.Equal("not in flight", flight.Status);
+            using (var flight = new Flown())
+            {
+                var fade = flight.Fade;
+                FlightGlobals.currentMainBody = FlightGlobals.Bodies.Single(b => b.bodyName == "Mun");
+                Flight.Run(0.6f);
+                Assert.Equal("not on Kerbin: only Kerbin's ground, as yet", flight.Status);
+                Assert.Equal((200d, 30000f), (flight.Pqs.visRadSeaLevelValue, fade.fadeStart));
+                FlightGlobals.currentMainBody = flight.Kerbin;
+                Flight.Run(0.6f);
+                Assert.Equal((40000f, "drawing to the horizon"), (fade.fadeStart, flight.Status));
+                flight.Dispose(); // the flight's end
+                Assert.Equal((200d, 1.8d, 30000f), (flight.Pqs.visRadSeaLevelValue, flight.Pqs.visRadAltitudeValue, fade.fadeStart));
+                Assert.Equal("not in flight", flight.Status);
+            }
         }
     }
 }

@@ -129,11 +129,10 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private SubMeshDescriptor[] subMeshes = new SubMeshDescriptor[1];
-        private Vector3[] points = new Vector3[0];
         public Bounds bounds { get; set; }
         public int vertexCount { get; private set; }
 
-        public Vector3[] vertices { get => points; set { points = value; vertexCount = value.Length; } }
+        public Vector3[] vertices { set => vertexCount = value.Length; }
         public int[] triangles { set => subMeshes[0] = new SubMeshDescriptor(0, value.Length); }
         public int subMeshCount { get => subMeshes.Length; set => Array.Resize(ref subMeshes, value); }
 

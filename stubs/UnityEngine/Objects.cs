@@ -25,8 +25,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object
             => Engine.objects.Where(o => !o.destroyed).OfType<T>().ToArray();
-
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
@@ -222,7 +220,6 @@ namespace UnityEngine
     public struct Keyframe
     {
         public float time, value;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
     public sealed class AnimationCurve
