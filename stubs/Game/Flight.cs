@@ -2,6 +2,7 @@
 // flight scene as this stand-in builds it: the sun, stock Kerbin and the Mun, a craft and the flight camera.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -86,16 +87,21 @@ public static class Flight
         var look = new Shader("Terrain/PQS/PQS Main Shader", groundLook.Select(p => p.Split('=')[0])
             .Concat(new[] { "_tintColor", "_lowTex", "_midTex", "_highTex", "_steepTex", "_fogColorRamp" }).ToArray());
         pqs.surfaceMaterial = new Material(look) { name = "Kerbin's ground", shaderKeywords = new[] { "AERIAL_ON", "LOW_TEXTURING_ON", "STEEP_TEXTURING_ON" } };
-        foreach (var p in groundLook) pqs.surfaceMaterial.SetFloat(p.Split('=')[0], float.Parse(p.Split('=')[1]));
+        foreach (var p in groundLook.Select(p => p.Split('=')))
+            pqs.surfaceMaterial.SetFloat(p[0], float.Parse(p[1], CultureInfo.InvariantCulture));
         pqs.surfaceMaterial.SetColor("_tintColor", new Color(0.9f, 1f, 0.9f, 0.1f));
         foreach (var name in new[] { "_lowTex", "_midTex", "_highTex", "_steepTex", "_fogColorRamp" })
             pqs.surfaceMaterial.SetTexture(name, Blank(name));
 
         // 4096 x 2048 heights, gently rolling
+        var across = Enumerable.Range(0, 4096).Select(x => 80 * Math.Sin(x * 0.0061)).ToArray();
         var heights = new byte[4096 * 2048];
         for (var y = 0; y < 2048; y++)
+        {
+            var along = Math.Cos(y * 0.0093);
             for (var x = 0; x < 4096; x++)
-                heights[y * 4096 + x] = (byte)(110 + 80 * Math.Sin(x * 0.0061) * Math.Cos(y * 0.0093));
+                heights[y * 4096 + x] = (byte)(110 + across[x] * along);
+        }
         Mod<PQSMod_VertexHeightMap>(pqs, "_Height", m =>
         {
             m.heightMap = new MapSO("kerbin_height_new", 4096, 2048, 1, heights);
