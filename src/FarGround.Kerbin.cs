@@ -63,7 +63,7 @@ namespace FarGround
             var simplexes = new Dictionary<int, Simplex>();
             var decals = new MapSO[KerbinTables.MapDecals.Length];
             // Each flag marks a required layer; a second copy of any layer is refused.
-            bool a = false, b = false, c = false, d = false, land = false;
+            bool heightFound = false, ridgedFound = false, simplexFound = false, mountainsFound = false, landFound = false;
             var names = new List<string>();
 
             for (var i = 0; i < count; i++)
@@ -71,17 +71,17 @@ namespace FarGround
                 var mod = mods[i];
                 if (mod is PQSMod_VertexHeightMap heightmod)
                 {
-                    if (a || heightmod.heightMap == null || heightmod.heightMap.MapName != "kerbin_height_new"
+                    if (heightFound || heightmod.heightMap == null || heightmod.heightMap.MapName != "kerbin_height_new"
                         || heightmod.heightMap.Width != 4096 || heightmod.heightMap.Height != 2048
                         || heightmod.heightMap.BitsPerPixel != 1 || heightmod.heightMapOffset != -1500
                         || heightmod.heightMapDeformity != 5000 || heightmod.scaleDeformityByRadius)
                         return "the height map";
                     height = heightmod.heightMap;
-                    a = true;
+                    heightFound = true;
                 }
                 else if (mod is PQSMod_VertexRidgedAltitudeCurve ridged)
                 {
-                    if (b || ridged.deformity != 750 || ridged.ridgedAddSeed != 1384047773
+                    if (ridgedFound || ridged.deformity != 750 || ridged.ridgedAddSeed != 1384047773
                         || ridged.ridgedAddFrequency != 140 || ridged.ridgedAddLacunarity != 2.5
                         || ridged.ridgedAddOctaves != 3 || ridged.ridgedMinimum != -0.7f
                         || ridged.ridgedMode != NoiseQuality.Standard || ridged.simplexSeed != 248775058
@@ -93,20 +93,20 @@ namespace FarGround
                     // replaces the earlier one.
                     simplexes[ridged.simplexSeed] = (Simplex)typeof(PQSMod_VertexRidgedAltitudeCurve)
                         .GetField("simplex", Any).GetValue(ridged);
-                    b = true;
+                    ridgedFound = true;
                 }
                 else if (mod is PQSMod_VertexSimplexHeightAbsolute simplex)
                 {
-                    if (c || simplex.seed != 453453435 || simplex.deformity != 485
+                    if (simplexFound || simplex.seed != 453453435 || simplex.deformity != 485
                         || simplex.octaves != 8 || simplex.frequency != 24)
                         return "the simplex layer";
                     simplexes[simplex.seed] = (Simplex)typeof(PQSMod_VertexSimplexHeightAbsolute)
                         .GetField("simplex", Any).GetValue(simplex);
-                    c = true;
+                    simplexFound = true;
                 }
                 else if (mod is PQSMod_VertexHeightNoiseVertHeightCurve2 mountains)
                 {
-                    if (d || mountains.deformity != 4000 || mountains.ridgedAddSeed != 1384047773
+                    if (mountainsFound || mountains.deformity != 4000 || mountains.ridgedAddSeed != 1384047773
                         || mountains.ridgedAddFrequency != 48 || mountains.ridgedAddLacunarity != 4
                         || mountains.ridgedAddOctaves != 6 || mountains.ridgedSubSeed != 2113370706
                         || mountains.ridgedSubFrequency != 32 || mountains.ridgedSubLacunarity != 4
@@ -116,7 +116,7 @@ namespace FarGround
                         || mountains.simplexHeightEnd != 4600 || mountains.simplexCurve == null
                         || mountains.simplexCurve.length != 3)
                         return "the mountains' layer";
-                    d = true;
+                    mountainsFound = true;
                 }
                 else if (mod is PQSMod_MapDecalTangent tangent)
                 {
@@ -153,20 +153,20 @@ namespace FarGround
                     else return "the flattening '" + flatten.name + "'";
                     names.Add(flatten.name);
                 }
-                else if (mod is PQSLandControl land0)
+                else if (mod is PQSLandControl land)
                 {
-                    if (land || land0.landClasses == null || land0.landClasses.Length != 11
-                        || land0.useHeightMap || land0.vHeightMax != 3500)
+                    if (landFound || land.landClasses == null || land.landClasses.Length != 11
+                        || land.useHeightMap || land.vHeightMax != 3500)
                         return "the land layer";
-                    simplexes[land0.altitudeSeed] = land0.altitudeSimplex;
-                    simplexes[land0.latitudeSeed] = land0.latitudeSimplex;
-                    simplexes[land0.longitudeSeed] = land0.longitudeSimplex;
-                    foreach (var cls in land0.landClasses)
+                    simplexes[land.altitudeSeed] = land.altitudeSimplex;
+                    simplexes[land.latitudeSeed] = land.latitudeSimplex;
+                    simplexes[land.longitudeSeed] = land.longitudeSimplex;
+                    foreach (var cls in land.landClasses)
                     {
                         simplexes[cls.coverageSeed] = cls.coverageSimplex;
                         simplexes[cls.noiseSeed] = cls.noiseSimplex;
                     }
-                    land = true;
+                    landFound = true;
                 }
                 else
                 {
@@ -187,7 +187,7 @@ namespace FarGround
                 }
             }
             // All five layers must be present; decals and flattenings are optional.
-            if (!(a && b && c && d && land)) return "a layer missing";
+            if (!(heightFound && ridgedFound && simplexFound && mountainsFound && landFound)) return "a layer missing";
 
             // One byte per dot: 4096 x 2048 = 8,388,608 bytes, exactly the raw size of an R8
             // texture this size.
