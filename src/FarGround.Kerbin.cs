@@ -227,7 +227,7 @@ namespace FarGround
             Tables.Apply(false, true);
 
             // the decals' maps, each as its own rows of the one texture
-            var stack = new byte[1024 * 2304 * 2];
+            var stack = new byte[KerbinTables.DecalMapWidth * KerbinTables.DecalMapHeight * 2];
             for (var n = 0; n < decals.Length; n++)
             {
                 var map = decals[n];
@@ -237,9 +237,9 @@ namespace FarGround
                 // Two bytes per dot, matching the BitsPerPixel of 2 required in MapDecal.
                 if (data == null || data.Length != known.Size * known.Size * 2) return "the decal '" + known.Name + "''s dots";
                 for (var row = 0; row < known.Size; row++)
-                    Buffer.BlockCopy(data, row * known.Size * 2, stack, (known.Row + row) * 1024 * 2, known.Size * 2);
+                    Buffer.BlockCopy(data, row * known.Size * 2, stack, (known.Row + row) * KerbinTables.DecalMapWidth * 2, known.Size * 2);
             }
-            DecalMaps = new Texture2D(1024, 2304, TextureFormat.RG16, false, true)
+            DecalMaps = new Texture2D(KerbinTables.DecalMapWidth, KerbinTables.DecalMapHeight, TextureFormat.RG16, false, true)
             { name = "Far Ground: the decals' maps", filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
             DecalMaps.LoadRawTextureData(stack);
             DecalMaps.Apply(false, true);

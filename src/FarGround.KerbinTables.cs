@@ -4,8 +4,8 @@ namespace FarGround
     internal static class KerbinTables
     {
         /// <summary>
-        /// These must agree with the decal texture built in Kerbin.Check: the rows are 1024 + 1024
-        /// + 256 = 2304.
+        /// The size of the decal texture built in Kerbin.Check: the rows are 1024 + 1024 + 256 =
+        /// 2304.
         /// </summary>
         public const int DecalMapWidth = 1024;
         public const int DecalMapHeight = 2304;
