@@ -712,9 +712,9 @@ namespace FarGround
             // Once the view reaches almost straight down, every heading is in view. Otherwise this
             // is the half-angle of headings the screen's diagonal covers, wider as the camera
             // pitches down.
-            var halfSpan = pitch + halfDiagonal >= 1.4707963267948965 ? Math.PI : Math.Asin(Math.Min(1d, Math.Sin(halfDiagonal) / Math.Cos(pitch)));
+            var halfSpan = pitch + halfDiagonal >= Math.PI / 2d - 0.1 ? Math.PI : Math.Asin(Math.Min(1d, Math.Sin(halfDiagonal) / Math.Cos(pitch)));
             // Half as much again plus a fixed margin, never more than the whole circle.
-            var halfFan = Math.Min(Math.PI, halfSpan * 1.5 + 0.17453292519943295);
+            var halfFan = Math.Min(Math.PI, halfSpan * 1.5 + 10d * Math.PI / 180d);
             // One point per step across the fan, plus one so both ends have a point. Example:
             // halfFan 1 rad and step 0.00245 give ⌈816.3⌉ + 1 = 818.
             var around = (int)Math.Ceiling(2d * halfFan / step) + 1;
