@@ -206,7 +206,7 @@ namespace FarGround
                         else if (shader.name == "FarGround/Lights") lightsShader = shader;
                     }
                     // The bundle goes; the shaders loaded from it stay.
-                    bundle.Unload(false); // the loaded shaders stay
+                    bundle.Unload(false);
                 }
                 if ((pointsShader == null || drawShader == null) && shadersWhy.Length == 0)
                     shadersWhy = "its shaders did not load";
@@ -947,8 +947,7 @@ namespace FarGround
             meshAround = around;
             meshRings = ringCount;
             meshDrawn = ringCount;
-            var made = "rings made: " + around + " round x " + ringCount + " out (" + around * ringCount + " points)";
-            Kit.Log("Far Ground", made);
+            Kit.Log("Far Ground", "rings made: " + around + " round x " + ringCount + " out (" + around * ringCount + " points)");
         }
     }
 }
