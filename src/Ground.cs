@@ -43,7 +43,7 @@ namespace FarGround
         private CommandBuffer pointsCmd; // where the points go
         private CommandBuffer drawCmd;   // and from them, the draw
         private CommandBuffer depthCmd;  // the draw's own copy of where the far ground is
-        private Camera far;
+        private Camera flightCamera;
         private CelestialBody world;
         private PQS pqs;
         private Kerbin kerbin;
@@ -266,8 +266,8 @@ namespace FarGround
                 Begin();
             }
             FindCamera();
-            var altitude = far != null && world != null
-                               ? world.GetAltitude(far.transform.position)
+            var altitude = flightCamera != null && world != null
+                               ? world.GetAltitude(flightCamera.transform.position)
                                : double.MaxValue;
             // Where Kerbin fades into its far planet, the far ground gives way just below the fade's end.
             var top = Highest;
@@ -285,7 +285,7 @@ namespace FarGround
             // Two thresholds 1 km apart, so hovering near one does not flip the far ground on and
             // off every frame.
             if (above ? altitude < again : altitude > top) above = !above;
-            if (on.Value && kerbin != null && far != null && !(above || !pqs.isActive))
+            if (on.Value && kerbin != null && flightCamera != null && !(above || !pqs.isActive))
             {
                 Cut();
                 HoldFade();
@@ -305,7 +305,7 @@ namespace FarGround
             if (kerbin == null) { Say(why); return; }
             if (above) { Say("above " + (top / 1000d).ToString("F0") + " km: the game's own ground" + (fade != null ? ", gone into the far planet" : "")); return; }
             if (!pqs.isActive) { Say("not drawn: the game's own ground is put away"); return; }
-            if (far == null) { Say("waiting for the flight camera"); return; }
+            if (flightCamera == null) { Say("waiting for the flight camera"); return; }
             Say("drawing to the horizon",
                 "a point every " + Apart().ToString("F0") + " px: " + drawnAround + " round x " + drawnRings + " rings from " + (drawnNear / 1000d).ToString("F1") + " km; the game's own ground within " + (cutM / 1000d).ToString("F1") + " km" + (away > 100d ? " of a point " + (away / 1000d).ToString("F1") + " km from the camera" : "") + (reach < double.MaxValue ? ", drawn without a gap to " + (reach / 1000d).ToString("F1") + " km from under the camera" : "") + (seenThrough > 0.005f ? "; the far planet through it by " + (seenThrough * 100f).ToString("F0") + " %" : ""));
         }
@@ -515,19 +515,19 @@ namespace FarGround
             var cam = Names.CameraNamed("Camera 01", true) ?? Names.CameraNamed("Camera 00", true);
             // The same camera can change its rendering path, so the depth draw moves to the event
             // that path uses.
-            if (cam != null && cam == far && depthMat != null && DepthFor(cam) != depthWhen)
+            if (cam != null && cam == flightCamera && depthMat != null && DepthFor(cam) != depthWhen)
             {
-                far.RemoveCommandBuffer(depthWhen, depthCmd);
+                flightCamera.RemoveCommandBuffer(depthWhen, depthCmd);
                 depthWhen = DepthFor(cam);
-                far.AddCommandBuffer(depthWhen, depthCmd);
+                flightCamera.AddCommandBuffer(depthWhen, depthCmd);
             }
-            if (cam == null || cam == far) return;
+            if (cam == null || cam == flightCamera) return;
             Detach();
-            far = cam;
-            far.AddCommandBuffer(CameraEvent.BeforeForwardOpaque, drawCmd);
-            depthWhen = DepthFor(far);
-            if (depthMat != null) far.AddCommandBuffer(depthWhen, depthCmd);
-            Kit.Log("Far Ground", "on " + Names.Of(far) + " (" + far.nearClipPlane + " to " + far.farClipPlane + " m, drawn " + far.actualRenderingPath + ")");
+            flightCamera = cam;
+            flightCamera.AddCommandBuffer(CameraEvent.BeforeForwardOpaque, drawCmd);
+            depthWhen = DepthFor(flightCamera);
+            if (depthMat != null) flightCamera.AddCommandBuffer(depthWhen, depthCmd);
+            Kit.Log("Far Ground", "on " + Names.Of(flightCamera) + " (" + flightCamera.nearClipPlane + " to " + flightCamera.farClipPlane + " m, drawn " + flightCamera.actualRenderingPath + ")");
         }
 
         /// <summary>
@@ -538,12 +538,12 @@ namespace FarGround
 
         private void Detach()
         {
-            if (far != null)
+            if (flightCamera != null)
             {
-                if (drawCmd != null) far.RemoveCommandBuffer(CameraEvent.BeforeForwardOpaque, drawCmd);
-                if (depthCmd != null) far.RemoveCommandBuffer(depthWhen, depthCmd);
+                if (drawCmd != null) flightCamera.RemoveCommandBuffer(CameraEvent.BeforeForwardOpaque, drawCmd);
+                if (depthCmd != null) flightCamera.RemoveCommandBuffer(depthWhen, depthCmd);
             }
-            far = null;
+            flightCamera = null;
         }
 
         // The game's own ground cut back to the set distance, and beyond every loaded craft by the set margin.
@@ -646,7 +646,7 @@ namespace FarGround
         // How far from under the camera the game's own ground is drawn without a gap.
         private double Reach()
         {
-            under = ((Vector3d)pqs.transform.InverseTransformPoint(far.transform.position)).normalized;
+            under = ((Vector3d)pqs.transform.InverseTransformPoint(flightCamera.transform.position)).normalized;
             away = Math.Acos(Math.Max(-1d, Math.Min(1d, Vector3d.Dot(under, pqs.relativeTargetPositionNormalized)))) * pqs.radius;
             // The reach starts at the cut distance and only ever comes down from it.
             best = cutM;
@@ -680,7 +680,7 @@ namespace FarGround
         private void PreCull(Camera cam)
         {
             // onPreCull fires for every camera; only the flight camera found gets the rings.
-            if (cam != far || drawCmd == null) return;
+            if (cam != flightCamera || drawCmd == null) return;
             drawCmd.Clear();
             if (depthCmd != null) depthCmd.Clear();
             // The buffers stay attached, so they are emptied every frame even when nothing is
