@@ -9,8 +9,8 @@ using Xunit;
 
 namespace FarGround.Tests
 {
-    // One test a job, each started as the game starts the add-on.
-    public class JobTests
+    // A test for each thing the add-on does, each started as the game starts the add-on.
+    public class AddOnTests
     {
         [Fact]
         public void StartUpMakesItsPageOnce()
